@@ -134,28 +134,32 @@ namespace DBox2Reader
                 try
                 {
                     // Any exception here, including a failed directory creation, ends the run
-                    // silently except for the balloon added inside.
+                    // with an error line in the balloon.
                     checkOutputDirectories();
 
                     // copy all files from CARD dir
                     foreach (FileInfo fi in diCARD.GetFiles())
                     {
+                        bool copied = false;
                         try
                         {
                             // With overwriteOldData false, an existing target file makes CopyTo
-                            // throw; that error is swallowed and the loop goes on.
+                            // throw; that error is reported and the loop goes on.
                             fi.CopyTo(Path.Combine(Settings.Default.targetDirectoryCARD, fi.Name)
                                 , Settings.Default.overwriteOldData);
+                            copied = true;
                         }
-                        catch (Exception) { }
+                        catch (Exception)
+                        {
+                            addLineToBalloon("Datei [" + fi.Name + "] konnte nicht kopiert werden!", 3000,
+                                                        "Fehler", ToolTipIcon.Error);
+                        }
 
                         //delete source file from DBox2
                         try
                         {
-                            // Deletion does not check whether the copy succeeded, so with
-                            // deleteDBoxData set a file that failed to copy is still removed from
-                            // the key.
-                            if (Settings.Default.deleteDBoxData)
+                            // Only a file that was copied is removed from the key.
+                            if (Settings.Default.deleteDBoxData && copied)
                             {
                                 fi.Delete();
                             }
@@ -168,25 +172,31 @@ namespace DBox2Reader
 
                     }
 
-                    // Reported even if some or all copies failed, since copy errors are swallowed.
+                    // Reported after the loop; a file that failed to copy has its own line above.
                     addLineToBalloon("Kopieren der CARD-Daten abgeschlossen!", 3000, "Info", ToolTipIcon.Info);
 
                     // copy all files from TACHO dir
                     foreach (FileInfo fi in diTACHO.GetFiles())
                     {
+                        bool copied = false;
                         try
                         {
                             fi.CopyTo(Path.Combine(Settings.Default.targetDirectoryTACHO, fi.Name)
                                 , Settings.Default.overwriteOldData);
+                            copied = true;
                         }
-                        catch (Exception) { }
+                        catch (Exception)
+                        {
+                            addLineToBalloon("Datei [" + fi.Name + "] konnte nicht kopiert werden!", 3000,
+                                                                        "Fehler", ToolTipIcon.Error);
+                        }
 
 
                         //delete source file from DBox2
                         try
                         {
 
-                            if (Settings.Default.deleteDBoxData)
+                            if (Settings.Default.deleteDBoxData && copied)
                             {
 
                                 fi.Delete();
@@ -204,6 +214,7 @@ namespace DBox2Reader
                 }
                 catch (Exception)
                 {
+                    addLineToBalloon("Kopieren abgebrochen!", 3000, "Fehler", ToolTipIcon.Error);
                 }
             }
 
@@ -301,6 +312,7 @@ namespace DBox2Reader
             if (key != null)
             {
                 MessageBox.Show("Version: " + key.GetValue("version"), "Info", MessageBoxButtons.OK);
+                key.Close();
             }
             else { MessageBox.Show("Konnte Version nicht aus Registry auslesen.\nBitte Installation überprüfen!", "Fehler", MessageBoxButtons.OK); }
         }

@@ -130,15 +130,21 @@ public class DBox2ReaderTests : IDisposable
     }
 
     [Fact]
-    public void ExistingTargetFileKeepsItsContentWithoutOverwriteOldData()
+    public void ExistingTargetFileKeepsItsContentAndKeyFileWithoutOverwriteOldData()
     {
+        Settings.Default["deleteDBoxData"] = true;
         Directory.CreateDirectory(card);
         File.WriteAllText(Path.Combine(card, "a.ddd"), "old");
+        Directory.CreateDirectory(tacho);
+        File.WriteAllText(Path.Combine(tacho, "b.ddd"), "old");
 
         Assert.True(PlugIn(Key("CARD/a.ddd", "CARD/c.ddd", "TACHO/b.ddd")));
 
         Assert.Equal("old", File.ReadAllText(Path.Combine(card, "a.ddd")));
         Assert.True(File.Exists(Path.Combine(card, "c.ddd")));
+        // a file that was not copied stays on the key
+        Assert.Equal(new[] { "CARD/a.ddd", "TACHO/b.ddd" },
+            Directory.GetFiles(Path.Combine(tmp, "key"), "*", SearchOption.AllDirectories).Select(File.ReadAllText).OrderBy(f => f));
     }
 
     [Fact]
